@@ -283,7 +283,7 @@ namespace Sono
 
             if (_harmony != null)
             {
-                _harmony.UnpatchSelf();
+                _harmony.UnpatchAll(_harmony.Id);
             }
         }
 
