@@ -105,13 +105,14 @@ namespace Sono.Example
         {
             ZNet.instance = new ZNet(uid, server);
             ZRoutedRpc.instance = new ZRoutedRpc(serverUid);
+            // BepInEx loads the plug-in before the game builds its world.
+            _plugin = new GameObject().AddComponent<SonoPlugin>();
             var world = new GameObject();
             world.AddComponent<Game>();
             world.AddComponent<EnvMan>();
             Hud.instance = new Hud();
             Player.m_localPlayer = world.AddComponent<Player>();
             Player.m_localPlayer.m_characterZDO = Character(uid, name);
-            _plugin = new GameObject().AddComponent<SonoPlugin>();
         }
 
         private ZDO Character(long uid, string name)
