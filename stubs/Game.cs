@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
+// SonoPlugin.cs imports this namespace and uses none of its types.
 namespace GUIFramework
 {
     public sealed class GuiFrame

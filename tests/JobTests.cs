@@ -14,12 +14,12 @@ namespace Sono.Tests
 
         private static int Count(string text, string part) => Regex.Matches(text, Regex.Escape(part)).Count;
 
+        // The time left on the local player's effect or food of that name.
         private static float Left(string name) =>
-            Player.m_localPlayer.GetSEMan().m_statusEffects.Concat<object>(Player.m_localPlayer.m_foods)
-                .Select(item => item is StatusEffect effect
-                    ? (effect.m_name, effect.GetRemainingTime())
-                    : (((Player.Food)item).m_name, ((Player.Food)item).m_time))
-                .Where(item => item.Item1 == name).Select(item => item.Item2).DefaultIfEmpty(0f).First();
+            Player.m_localPlayer.GetSEMan().m_statusEffects.Where(effect => effect.m_name == name)
+                .Select(effect => effect.GetRemainingTime())
+                .Concat(Player.m_localPlayer.m_foods.Where(food => food.m_name == name).Select(food => food.m_time))
+                .FirstOrDefault();
 
         // Ann hosts and Bob joins; Ann sleeps alone in bed, or lets Bob sleep without her; then
         // 6 s of the skip from 20:00.
