@@ -326,8 +326,7 @@ public static class MessageHud
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        Center
     }
 }
 
