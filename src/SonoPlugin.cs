@@ -320,6 +320,13 @@ namespace Sono
                 return;
             }
 
+            // The server tells only players in bed, and tells them again when they lie down, so the
+            // line from an earlier stay in bed is dropped on getting up.
+            if (!player.InBed())
+            {
+                _waitingFor = new string[0];
+            }
+
             TrackActivity();
             ServerRules rules = Rules;
 

@@ -175,6 +175,9 @@ namespace Sono.Tests
                 Assert.Contains("[panel] <b>Waiting for:</b> | Bob", output);
                 Assert.Contains("[net] Sono_WaitingFor to 3: Bob", play.Run("join 3 Cid", "bed 3 on", "run 0.1"));
                 Assert.Contains("[panel] hidden", play.Run("rpc 2 Sono_SetPermit true", "run 0.1"));
+                // Ann gets up while waiting for Bob and lies down again at noon: nothing to wait for.
+                play.Run("rpc 2 Sono_SetPermit false", "run 0.1", "bed 1 off", "run 0.1", "hour 12", "run 0.1");
+                Assert.DoesNotContain("[panel]", play.Run("bed 1 on", "run 0.1"));
             }
             using (var play = new Play("[7 - Messages]\nShowWaitingFor = false"))
             {
