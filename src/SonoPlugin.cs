@@ -322,7 +322,7 @@ namespace Sono
 
             // The server tells only players in bed, and tells them again when they lie down, so the
             // line from an earlier stay in bed is dropped on getting up.
-            if (!player.InBed())
+            if (_waitingFor.Length > 0 && !player.InBed())
             {
                 _waitingFor = new string[0];
             }
