@@ -7,14 +7,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-// SonoPlugin.cs imports this namespace and uses none of its types.
-namespace GUIFramework
-{
-    public sealed class GuiFrame
-    {
-    }
-}
-
 public sealed class ZNet
 {
     public static ZNet instance;
