@@ -151,14 +151,12 @@ namespace Sono
 
         internal static double ClampHour(double hour)
         {
-            // The upper bound equals SleepCore.MaxHour.
-            return Math.Max(0.0, Math.Min(23.99, hour));
+            return Math.Max(0.0, Math.Min(SleepCore.MaxHour, hour));
         }
 
         internal static int ClampMaxAwake(int value)
         {
-            // The upper bound equals SleepCore.MaxAwakeLimit.
-            return Math.Max(0, Math.Min(64, value));
+            return Math.Max(0, Math.Min(SleepCore.MaxAwakeLimit, value));
         }
 
         internal static string B(bool value)

@@ -24,7 +24,7 @@ namespace Sono
         internal static ServerRules Defaults()
         {
             return new ServerRules{ Enabled = true,
-                SleepFromHour = 18.0, DelayEnabled = false, DelaySeconds = 10.0,
+                SleepFromHour = 18.0, DelayEnabled = false, DelaySeconds = SleepCore.VanillaSleepDelay,
                 BedPlayersOnly = true, PermissionAllowed = true, AfkMinutes = 1.0,
                 CapSpeed = true, MaxSpeed = 60.0,
                 EffectsAsleep = true, EffectsAwake = true,
@@ -75,7 +75,7 @@ namespace Sono
                 ShowWaitingFor = sw };
             return true;
         }
-        internal static double ClampHour(double hour) { return Math.Max(0.0, Math.Min(23.99, hour)); }
+        internal static double ClampHour(double hour) { return Math.Max(0.0, Math.Min(SleepCore.MaxHour, hour)); }
         internal static string B(bool value) { return value ? "true" : "false"; }
         /// <summary>
         /// The "R" format with the invariant culture round-trips the exact double and never writes

@@ -107,7 +107,7 @@ namespace Sono
                     "Earliest clock hour (24 h, as MyLittleUI shows it) at which the night can be skipped; " +
                     "sleep is allowed from this hour until dawn at 6:00. " +
                     "18 = nightfall (only at night), 12 = vanilla (afternoon too), 21.5 = 21:30. [SERVER RULE]",
-                    new AcceptableValueRange<double>(0d, 23.99)));
+                    new AcceptableValueRange<double>(0d, SleepCore.MaxHour)));
 
             UseSleepDelay = BindServer("2 - Starting Sleep", "UseSleepDelay", false,
                 "Waits SleepDelaySeconds before skipping to morning. Off by default: like vanilla, " +
@@ -863,7 +863,7 @@ namespace Sono
                 // The skip happens only once 10 seconds have passed since the stored
                 // m_lastSleepTime. CountdownStartValue shifts that stored time so the configured
                 // delay is measured against this fixed 10 s.
-                if (now - (double)LastSleepTimeField.GetValue(__instance) < 10d)
+                if (now - (double)LastSleepTimeField.GetValue(__instance) < SleepCore.VanillaSleepDelay)
                 {
                     return false;
                 }
