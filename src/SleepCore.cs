@@ -337,10 +337,10 @@ namespace Sono
                     continue;
                 }
 
-                bool permits2;
+                bool permitted;
                 // An owner missing from permits counts as having no permission. When
                 // permissionAllowed is false, every awake player who does not ignore sleep blocks.
-                if (!permissionAllowed || !permits.TryGetValue(player.Owner, out permits2) || !permits2)
+                if (!permissionAllowed || !permits.TryGetValue(player.Owner, out permitted) || !permitted)
                 {
                     blockers.Add(player.Owner);
                     if (blockerNames != null) blockerNames.Add(player.Name);
@@ -481,8 +481,8 @@ namespace Sono
             // When the line is inactive or has no names, names becomes empty. Going from non-empty
             // to empty is itself a change, so every bed owner is notified once with the empty
             // string.
-            bool change = active && names.Length > 0;
-            if (!change)
+            bool show = active && names.Length > 0;
+            if (!show)
             {
                 names = "";
             }
@@ -497,7 +497,7 @@ namespace Sono
                 currentInBed.Add(owner);
                 // Newcomers only qualify while names is non-empty. The Contains check keeps an
                 // owner who appears twice in players from being notified twice.
-                if ((namesChanged || (change && !_inBed.Contains(owner))) && !notify.Contains(owner))
+                if ((namesChanged || (show && !_inBed.Contains(owner))) && !notify.Contains(owner))
                 {
                     notify.Add(owner);
                 }

@@ -48,31 +48,31 @@ namespace Sono
             // Exactly 15 fields with version tag "5" are required; a payload from another format
             // version is rejected whole rather than partly read.
             if (parts.Length != 15 || parts[0] != "5") return false;
-            bool enabled, db, pa, cap, ea, aw, fa, fw, foodAwake, sw;
-            double hour, dly, mx, af;
+            bool enabled, delayEnabled, permitted, bedOnly, capSpeed, fxAsleep, fxAwake, foodAsleep, foodAwake, showWaiting;
+            double hour, delaySeconds, maxSpeed, afkMinutes;
             if (!bool.TryParse(parts[1], out enabled)) return false;
             if (!TryDouble(parts[2], out hour)) return false;
-            if (!bool.TryParse(parts[3], out db)) return false;
-            if (!TryDouble(parts[4], out dly)) return false;
-            if (!bool.TryParse(parts[5], out cap)) return false;
-            if (!bool.TryParse(parts[6], out pa)) return false;
-            if (!TryDouble(parts[7], out af)) return false;
-            if (!bool.TryParse(parts[8], out ea)) return false;
-            if (!TryDouble(parts[9], out mx)) return false;
-            if (!bool.TryParse(parts[10], out aw)) return false;
-            if (!bool.TryParse(parts[11], out fa)) return false;
-            if (!bool.TryParse(parts[12], out fw)) return false;
+            if (!bool.TryParse(parts[3], out delayEnabled)) return false;
+            if (!TryDouble(parts[4], out delaySeconds)) return false;
+            if (!bool.TryParse(parts[5], out bedOnly)) return false;
+            if (!bool.TryParse(parts[6], out permitted)) return false;
+            if (!TryDouble(parts[7], out afkMinutes)) return false;
+            if (!bool.TryParse(parts[8], out capSpeed)) return false;
+            if (!TryDouble(parts[9], out maxSpeed)) return false;
+            if (!bool.TryParse(parts[10], out fxAsleep)) return false;
+            if (!bool.TryParse(parts[11], out fxAwake)) return false;
+            if (!bool.TryParse(parts[12], out foodAsleep)) return false;
             if (!bool.TryParse(parts[13], out foodAwake)) return false;
-            if (!bool.TryParse(parts[14], out sw)) return false;
+            if (!bool.TryParse(parts[14], out showWaiting)) return false;
             // Received values are clamped before use: delay to 0..120 s, AFK to 0..60 min, max
             // speed to 1..240, and the hour through ClampHour.
             rules = new ServerRules { Enabled = enabled,
-                SleepFromHour = ClampHour(hour), DelayEnabled = db,
-                DelaySeconds = Math.Max(0.0, Math.Min(120.0, dly)), BedPlayersOnly = cap,
-                PermissionAllowed = pa, AfkMinutes = Math.Max(0.0, Math.Min(60.0, af)),
-                CapSpeed = ea, MaxSpeed = Math.Max(1.0, Math.Min(240.0, mx)),
-                EffectsAsleep = aw, EffectsAwake = fa, FoodAsleep = fw, FoodAwake = foodAwake,
-                ShowWaitingFor = sw };
+                SleepFromHour = ClampHour(hour), DelayEnabled = delayEnabled,
+                DelaySeconds = Math.Max(0.0, Math.Min(120.0, delaySeconds)), BedPlayersOnly = bedOnly,
+                PermissionAllowed = permitted, AfkMinutes = Math.Max(0.0, Math.Min(60.0, afkMinutes)),
+                CapSpeed = capSpeed, MaxSpeed = Math.Max(1.0, Math.Min(240.0, maxSpeed)),
+                EffectsAsleep = fxAsleep, EffectsAwake = fxAwake, FoodAsleep = foodAsleep, FoodAwake = foodAwake,
+                ShowWaitingFor = showWaiting };
             return true;
         }
         internal static double ClampHour(double hour) { return Math.Max(0.0, Math.Min(SleepCore.MaxHour, hour)); }

@@ -646,20 +646,20 @@ namespace Sono
             // Notice.Step returns the in-bed peers to tell and the text to send; empty text clears
             // their panel. The list goes out only when it changes, as noted at
             // RpcReceiveWaitingFor.
-            List<long> stillAwake = Notice.Step(Players, BlockerNames, rules.ShowWaitingFor && sleepTime, out string text);
-            if (stillAwake.Count == 0 || ZRoutedRpc.instance == null)
+            List<long> sleepersToTell = Notice.Step(Players, BlockerNames, rules.ShowWaitingFor && sleepTime, out string text);
+            if (sleepersToTell.Count == 0 || ZRoutedRpc.instance == null)
             {
                 return;
             }
 
-            for (int i = 0; i < stillAwake.Count; i++)
+            for (int i = 0; i < sleepersToTell.Count; i++)
             {
-                ZRoutedRpc.instance.InvokeRoutedRPC(stillAwake[i], WaitingForRpc, text);
+                ZRoutedRpc.instance.InvokeRoutedRPC(sleepersToTell[i], WaitingForRpc, text);
             }
 
             if (text.Length > 0)
             {
-                Log.LogInfo($"Told {stillAwake.Count} player(s) in bed they are waiting for: {text}.");
+                Log.LogInfo($"Told {sleepersToTell.Count} player(s) in bed they are waiting for: {text}.");
             }
         }
 
@@ -1013,8 +1013,8 @@ namespace Sono
                     return true;
                 }
 
-                int name = __instance.NameHash();
-                return name != SEMan.s_statusEffectRested && name != SEMan.s_statusEffectResting;
+                int nameHash = __instance.NameHash();
+                return nameHash != SEMan.s_statusEffectRested && nameHash != SEMan.s_statusEffectResting;
             }
         }
 
