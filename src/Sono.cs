@@ -239,9 +239,9 @@ namespace Sono
             // multiplier 61 gives 61 slices of 0.02, while multiplier 500 gives 240 slices of
             // about 0.0417 each.
             int substeps = Math.Min(MaxSubsteps,
-                Math.Max(1, (int)Math.Ceiling((double)multiplier)));
+                Math.Max(1, (int)Math.Ceiling(multiplier)));
             // The slices always add up to dt * multiplier, whatever the substep count.
-            float slice = scaled / (float)substeps;
+            float slice = scaled / substeps;
             for (int i = 0; i < substeps; i++) step(slice);
         }
     }
